@@ -82,6 +82,9 @@ namespace SoundBiteClient
             startServer();
 
             InitializeComponent();
+            // Mono's NotifyIcon(IContainer) doesn't join the container, and a tray icon left to
+            // its finalizer stops the process from ending after Quit.
+            components.Add(notifyIcon1);
             // menuItem1 is a separator and is never meant to be clickable.
             menuItem1.Enabled = false;
             this.Closing += new System.ComponentModel.CancelEventHandler(this.prefs_Closing);
