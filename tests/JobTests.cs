@@ -169,6 +169,15 @@ public class JobTests : IDisposable
         }
     }
 
+    private static void KillAnalysisService()
+    {
+        foreach (Process server in Process.GetProcessesByName("sbwebserver"))
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+    }
+
     private static Process Run(string file, string arguments)
     {
         return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = OutputFolder });
@@ -225,11 +234,7 @@ public class JobTests : IDisposable
     {
         Start();
         WaitForProgress("Processed 5");
-        foreach (Process server in Process.GetProcessesByName("sbwebserver"))
-        {
-            server.Kill();
-            server.WaitForExit();
-        }
+        KillAnalysisService();
         WaitForProgress("Processed 5");
         Assert.Contains("Noticed sbserver has died. Restarting...", ReadAppData("current.log"));
     }
@@ -271,11 +276,7 @@ public class JobTests : IDisposable
         Assert.Contains("select a seed track", Tray.BalloonTipText);
 
         File.AppendAllText(library, "selected\t" + Track("a") + "\n");
-        foreach (Process server in Process.GetProcessesByName("sbwebserver"))
-        {
-            server.Kill();
-            server.WaitForExit();
-        }
+        KillAnalysisService();
         Call("menuItem3_Click");
         Assert.Contains("Could not reach the SoundBite service", Tray.BalloonTipText);
         Assert.Contains("Exception while searching for similar tracks", ReadAppData("current.log"));
