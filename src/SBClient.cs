@@ -56,7 +56,7 @@ namespace SoundBiteClient
         public TextWriter stdout;
         public TextWriter stderr;
         public TextWriter logStreamWriter;
-        private bool haveCheckedForUpdates;
+        private volatile bool haveCheckedForUpdates;
 
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -156,13 +156,14 @@ namespace SoundBiteClient
             String currentLogPath = appDataPath + "/SoundBite/current.log";
             String previousLogPath = appDataPath + "/SoundBite/previous.log";
 
+            Directory.CreateDirectory(appDataPath + "/SoundBite");
             // rename log
             try
             {
                 try
                 {
                     // A failed delete is ignored so the move is still attempted. On a first run
-                    // there is no current.log, and the FileNotFoundException from Move is ignored.
+                    // there is no current.log, and the IOException from Move is ignored.
                     File.Delete(previousLogPath);
                 }
                 catch (Exception e)
@@ -170,7 +171,7 @@ namespace SoundBiteClient
                 }
                 File.Move(currentLogPath, previousLogPath);
             }
-            catch (System.IO.FileNotFoundException e)
+            catch (System.IO.IOException e)
             {
             }
 
@@ -768,9 +769,12 @@ namespace SoundBiteClient
                 }
                 searcher.numTracksProcessed = processed;
                 // Update checks are driven from progress polling, so none is attempted until the
-                // analysis service has answered at least once.
+                // analysis service has answered at least once. The flag is set before the request
+                // goes out, so one check is in flight at a time; a failed check clears it again,
+                // and the next progress completion tries once more.
                 if (!haveCheckedForUpdates)
                 {
+                    haveCheckedForUpdates = true;
                     checkForUpdates();
                 }
             }
@@ -808,13 +812,19 @@ namespace SoundBiteClient
                 {
                     Console.WriteLine(" No new version available :(");
                 }
-                // The flag is only set once a response has been read. After a WebException it
-                // stays false, so the next progress completion tries the update check again.
+                // A response has been read, so the flag stays set and no further check is made.
                 haveCheckedForUpdates = true;
             }
             catch (System.Net.WebException e)
             {
                 Console.WriteLine("WebException while checking for updates... will try again. " + e.ToString());
+                haveCheckedForUpdates = false;
+            }
+            catch (Exception e)
+            {
+                // A fault from the service must not escape this thread-pool callback.
+                Console.WriteLine("Exception while checking for updates... will try again. " + e.ToString());
+                haveCheckedForUpdates = false;
             }
         }
         #endregion
@@ -857,8 +867,13 @@ namespace SoundBiteClient
         {
             // we don't want to close the window just hide it so save changes to the prefs
             SoundBiteClient.Properties.UserPrefs.Default.Save();
-            // Closing is cancelled so the form and tray icon stay alive. Quitting only happens
-            // through the Quit menu item.
+            // A log off or shut down must not be blocked, so that close goes ahead.
+            if (e is FormClosingEventArgs && ((FormClosingEventArgs)e).CloseReason == CloseReason.WindowsShutDown)
+            {
+                return;
+            }
+            // Any other close is cancelled so the form and tray icon stay alive. Quitting only
+            // happens through the Quit menu item.
             this.Hide();
             WindowState = FormWindowState.Minimized;
             e.Cancel = true;    // this cancels the close event.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -154,6 +153,16 @@ public class JobTests : IDisposable
     }
 
     /// <summary>
+    /// Opens the tray menu until the log shows the given text. A poll that fails, or that Mono now
+    /// and then loses, leaves the menu as it was, so the menu is opened again as a user would.
+    /// </summary>
+    private void OpenMenuUntilLogged(string text) => WaitFor(() =>
+    {
+        WaitForProgress("Processed 5");
+        return ReadAppData("current.log").Contains(text);
+    }, text);
+
+    /// <summary>
     /// Whether a process has ended. Mono can't wait for a process that it didn't start, and an
     /// ended one whose parent has gone stays a zombie where nothing reaps orphans.
     /// </summary>
@@ -235,8 +244,8 @@ public class JobTests : IDisposable
         Start();
         WaitForProgress("Processed 5");
         KillAnalysisService();
+        OpenMenuUntilLogged("Noticed sbserver has died. Restarting...");
         WaitForProgress("Processed 5");
-        Assert.Contains("Noticed sbserver has died. Restarting...", ReadAppData("current.log"));
     }
 
     [Fact]
@@ -292,11 +301,15 @@ public class JobTests : IDisposable
         ComboBox libraries = (ComboBox)Field("libraryComboBox");
         Assert.Equal(new[] { "Full Music Library", "Mix", "Chill", "Solo" }, libraries.Items.Cast<string>());
         ((TextBox)Field("playlistNameTextBox")).Text = "Edited %t";
-        CancelEventArgs closing = new CancelEventArgs();
+        FormClosingEventArgs closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
         Call("prefs_Closing", closing);
         Assert.True(closing.Cancel);
         UserPrefs.Default.Reload();
         Assert.Equal("Edited %t", UserPrefs.Default.playlistname);
+        // A log off or shut down isn't blocked.
+        FormClosingEventArgs sessionEnd = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        Call("prefs_Closing", sessionEnd);
+        Assert.False(sessionEnd.Cancel);
     }
 
     [Fact]
@@ -324,12 +337,24 @@ public class JobTests : IDisposable
         // The update service names the version SBClient reports as the latest.
         string port = new Uri(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None)
             .AppSettings.Settings["SoundBiteClient.com.cylanex.quaretec.ReportReceiverService"].Value).Port.ToString();
+        // Without a latest version the update service answers with a fault, which is logged and
+        // tried again.
+        Process faultingService = Run("mono", Path.Combine(StubsFolder, "out", "ReportReceiver.exe") + " " + port);
+        try
+        {
+            Assert.StartsWith("Listening", faultingService.StandardOutput.ReadLine());
+            OpenMenuUntilLogged("Exception while checking for updates... will try again. System.Web.Services.Protocols.Soap");
+        }
+        finally
+        {
+            faultingService.Kill();
+            faultingService.WaitForExit();
+        }
         Process updateService = Run("mono", Path.Combine(StubsFolder, "out", "ReportReceiver.exe") + " " + port + " win-beta-0.1");
         try
         {
             Assert.StartsWith("Listening", updateService.StandardOutput.ReadLine());
-            WaitForProgress("Processed 5");
-            WaitFor(() => ReadAppData("current.log").Contains(" No new version available"), "the update check's answer");
+            OpenMenuUntilLogged(" No new version available");
             updateService.StandardOutput.ReadLine();
             Assert.Equal("Report: version=win-beta-0.1 sbuid=" + ReadAppData("sbuid") + " email=user@example.org", updateService.StandardOutput.ReadLine());
         }
