@@ -812,8 +812,6 @@ namespace SoundBiteClient
                 {
                     Console.WriteLine(" No new version available :(");
                 }
-                // A response has been read, so the flag stays set and no further check is made.
-                haveCheckedForUpdates = true;
             }
             catch (System.Net.WebException e)
             {

@@ -332,8 +332,7 @@ public class JobTests : IDisposable
     {
         UserPrefs.Default.emailaddress = "user@example.org";
         Start();
-        WaitForProgress("Processed 5");
-        WaitFor(() => ReadAppData("current.log").Contains("WebException while checking for updates"), "a failed update check");
+        OpenMenuUntilLogged("WebException while checking for updates");
         // The update service names the version SBClient reports as the latest.
         string port = new Uri(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None)
             .AppSettings.Settings["SoundBiteClient.com.cylanex.quaretec.ReportReceiverService"].Value).Port.ToString();
