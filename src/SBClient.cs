@@ -897,7 +897,7 @@ namespace SoundBiteClient
             }
             Console.WriteLine("sbserver reports SBUID = " + sbuid);
 
-            reportReceiver.BegincheckForUpdatesWithID((String)(VERSION),
+            reportReceiver.BegincheckForUpdatesWithID(VERSION,
                   sbuid, SoundBiteClient.Properties.UserPrefs.Default.emailaddress, checkForUpdatesCallback, 0);
         }
         #endregion
@@ -911,10 +911,8 @@ namespace SoundBiteClient
             {
                 int total = -1;
                 String playlistNamesString = "";
-                String delim = "\n";
-                char[] delims = delim.ToCharArray();
                 sbserver.getplaylistnames(out playlistNamesString, out total);
-                String[] playlistNames = playlistNamesString.Split(delims);
+                String[] playlistNames = playlistNamesString.Split('\n');
                 // The first element from the service is always overwritten, so the list always
                 // starts with the full-library entry. That entry is also the fallback when the
                 // saved choice is gone.
