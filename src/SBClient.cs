@@ -18,24 +18,24 @@ namespace SoundBiteClient
     {
         private System.Windows.Forms.NotifyIcon notifyIcon1;
         private System.Windows.Forms.ContextMenu contextMenu1;
-        private System.Windows.Forms.MenuItem menuItem3;
-        private System.Windows.Forms.MenuItem menuItem5;
-        private System.Windows.Forms.MenuItem menuItem4;
-        private System.Windows.Forms.MenuItem menuItem6;
+        private System.Windows.Forms.MenuItem createPlaylistMenuItem;
+        private System.Windows.Forms.MenuItem createPlaylistSeparator;
+        private System.Windows.Forms.MenuItem quitMenuItem;
+        private System.Windows.Forms.MenuItem progressMenuItem;
         private System.ComponentModel.IContainer components;
         private SBSearch searcher;
         private Process serverProc;
         private SBProcessController controller;
-        private MenuItem menuItem7;
+        private MenuItem progressSeparator;
         private Thread controllerThread;
         private SBServer.soundbite sbserver;
         private com.cylanex.quaretec.ReportReceiverService reportReceiver;
-        private MenuItem menuItem8;
+        private MenuItem preferencesMenuItem;
         private Label label2;
         private Button createPlaylistButton;
         private TextBox playlistNameTextBox;
         private Label playlistLabel;
-        private MenuItem menuItem1;
+        private MenuItem preferencesSeparator;
         private GroupBox groupBox1;
         private Label label3;
         private Label label4;
@@ -85,8 +85,8 @@ namespace SoundBiteClient
             // Mono's NotifyIcon(IContainer) doesn't join the container, and a tray icon left to
             // its finalizer stops the process from ending after Quit.
             components.Add(notifyIcon1);
-            // menuItem1 is a separator and is never meant to be clickable.
-            menuItem1.Enabled = false;
+            // The separator above Quit is never meant to be clickable.
+            preferencesSeparator.Enabled = false;
             this.Closing += new System.ComponentModel.CancelEventHandler(this.prefs_Closing);
             this.WindowState = FormWindowState.Minimized;
             setupPrefsWindow();
@@ -109,7 +109,7 @@ namespace SoundBiteClient
             catch
             {
                 notifyIcon1.Icon = new Icon(this.GetType(), "sbiconstoppedsmall.ico");
-                menuItem6.Text = "Starting up...";
+                progressMenuItem.Text = "Starting up...";
             }
 
             reportReceiver = new com.cylanex.quaretec.ReportReceiverService();
@@ -200,13 +200,13 @@ namespace SoundBiteClient
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SBClient));
             this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
             this.contextMenu1 = new System.Windows.Forms.ContextMenu();
-            this.menuItem6 = new System.Windows.Forms.MenuItem();
-            this.menuItem7 = new System.Windows.Forms.MenuItem();
-            this.menuItem3 = new System.Windows.Forms.MenuItem();
-            this.menuItem5 = new System.Windows.Forms.MenuItem();
-            this.menuItem8 = new System.Windows.Forms.MenuItem();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
-            this.menuItem4 = new System.Windows.Forms.MenuItem();
+            this.progressMenuItem = new System.Windows.Forms.MenuItem();
+            this.progressSeparator = new System.Windows.Forms.MenuItem();
+            this.createPlaylistMenuItem = new System.Windows.Forms.MenuItem();
+            this.createPlaylistSeparator = new System.Windows.Forms.MenuItem();
+            this.preferencesMenuItem = new System.Windows.Forms.MenuItem();
+            this.preferencesSeparator = new System.Windows.Forms.MenuItem();
+            this.quitMenuItem = new System.Windows.Forms.MenuItem();
             this.playlistNameTextBox = new System.Windows.Forms.TextBox();
             this.playlistLabel = new System.Windows.Forms.Label();
             this.label2 = new System.Windows.Forms.Label();
@@ -239,53 +239,53 @@ namespace SoundBiteClient
             // contextMenu1
             // 
             this.contextMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-            this.menuItem6,
-            this.menuItem7,
-            this.menuItem3,
-            this.menuItem5,
-            this.menuItem8,
-            this.menuItem1,
-            this.menuItem4});
+            this.progressMenuItem,
+            this.progressSeparator,
+            this.createPlaylistMenuItem,
+            this.createPlaylistSeparator,
+            this.preferencesMenuItem,
+            this.preferencesSeparator,
+            this.quitMenuItem});
             this.contextMenu1.Popup += new System.EventHandler(this.contextMenu1_Popup);
             // 
-            // menuItem6
+            // progressMenuItem
             // 
-            this.menuItem6.Enabled = false;
-            this.menuItem6.Index = 0;
-            this.menuItem6.Text = "...";
+            this.progressMenuItem.Enabled = false;
+            this.progressMenuItem.Index = 0;
+            this.progressMenuItem.Text = "...";
             // 
-            // menuItem7
+            // progressSeparator
             // 
-            this.menuItem7.Index = 1;
-            this.menuItem7.Text = "-";
+            this.progressSeparator.Index = 1;
+            this.progressSeparator.Text = "-";
             // 
-            // menuItem3
+            // createPlaylistMenuItem
             // 
-            this.menuItem3.Index = 2;
-            this.menuItem3.Text = "Create Playlist !";
-            this.menuItem3.Click += new System.EventHandler(this.menuItem3_Click);
+            this.createPlaylistMenuItem.Index = 2;
+            this.createPlaylistMenuItem.Text = "Create Playlist !";
+            this.createPlaylistMenuItem.Click += new System.EventHandler(this.createPlaylistMenuItem_Click);
             // 
-            // menuItem5
+            // createPlaylistSeparator
             // 
-            this.menuItem5.Index = 3;
-            this.menuItem5.Text = "-";
+            this.createPlaylistSeparator.Index = 3;
+            this.createPlaylistSeparator.Text = "-";
             // 
-            // menuItem8
+            // preferencesMenuItem
             // 
-            this.menuItem8.Index = 4;
-            this.menuItem8.Text = "Preferences...";
-            this.menuItem8.Click += new System.EventHandler(this.menuItem8_Click);
+            this.preferencesMenuItem.Index = 4;
+            this.preferencesMenuItem.Text = "Preferences...";
+            this.preferencesMenuItem.Click += new System.EventHandler(this.preferencesMenuItem_Click);
             // 
-            // menuItem1
+            // preferencesSeparator
             // 
-            this.menuItem1.Index = 5;
-            this.menuItem1.Text = "-";
+            this.preferencesSeparator.Index = 5;
+            this.preferencesSeparator.Text = "-";
             // 
-            // menuItem4
+            // quitMenuItem
             // 
-            this.menuItem4.Index = 6;
-            this.menuItem4.Text = "Quit";
-            this.menuItem4.Click += new System.EventHandler(this.menuItem4_Click);
+            this.quitMenuItem.Index = 6;
+            this.quitMenuItem.Text = "Quit";
+            this.quitMenuItem.Click += new System.EventHandler(this.quitMenuItem_Click);
             // 
             // playlistNameTextBox
             // 
@@ -661,7 +661,7 @@ namespace SoundBiteClient
             controller.run();
         }
 
-        private void menuItem4_Click(object sender, System.EventArgs e)
+        private void quitMenuItem_Click(object sender, System.EventArgs e)
         {
             try
             {
@@ -688,7 +688,7 @@ namespace SoundBiteClient
             this.searcher.search();
         }
 
-        private void menuItem3_Click(object sender, System.EventArgs e)
+        private void createPlaylistMenuItem_Click(object sender, System.EventArgs e)
         {
             this.doSearch();
         }
@@ -704,7 +704,7 @@ namespace SoundBiteClient
         #endregion
         #region prefs window
 
-        private void menuItem8_Click(object sender, System.EventArgs e)
+        private void preferencesMenuItem_Click(object sender, System.EventArgs e)
         {
             setupPrefsWindow();
             WindowState = FormWindowState.Normal;
@@ -739,7 +739,7 @@ namespace SoundBiteClient
             catch
             {
                 notifyIcon1.Icon = new Icon(GetType(), "sbiconstoppedsmall.ico");
-                menuItem6.Text = "...";
+                progressMenuItem.Text = "...";
                 if (serverProc.HasExited)
                 {
                     Console.WriteLine("Noticed sbserver has died. Restarting...");
@@ -756,7 +756,7 @@ namespace SoundBiteClient
                 int processed = sbserver.Endprogress(asyncResult, out total);
                 if (total == 0)
                 {
-                    menuItem6.Text = "Processed " + processed;
+                    progressMenuItem.Text = "Processed " + processed;
                     notifyIcon1.Icon = new Icon(GetType(), "sbiconsmall.ico");
                 }
                 else
@@ -764,7 +764,7 @@ namespace SoundBiteClient
                     // total is added to processed to give the overall count. For example,
                     // processed 120 and total 30 read "Processed 120/150". A total of 0 gets the
                     // idle icon and no denominator.
-                    menuItem6.Text = "Processed " + processed + "/" + (processed + total);
+                    progressMenuItem.Text = "Processed " + processed + "/" + (processed + total);
                     notifyIcon1.Icon = new Icon(GetType(), "sbicondotdotdotsmall.ico");
                 }
                 searcher.numTracksProcessed = processed;

@@ -56,7 +56,7 @@ public class JobTests : IDisposable
     {
         if (client != null && !client.IsDisposed)
         {
-            Call("menuItem4_Click");
+            Call("quitMenuItem_Click");
         }
         foreach (string name in new[] { "sbwebserver", "iTunes", "SBClient" })
         {
@@ -109,7 +109,7 @@ public class JobTests : IDisposable
     private void Call(string handler, EventArgs args = null) =>
         typeof(SBClient).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(client, new object[] { client, args ?? EventArgs.Empty });
 
-    private string Menu => ((MenuItem)Field("menuItem6")).Text;
+    private string Menu => ((MenuItem)Field("progressMenuItem")).Text;
 
     private NotifyIcon Tray => (NotifyIcon)Field("notifyIcon1");
 
@@ -255,7 +255,7 @@ public class JobTests : IDisposable
         UserPrefs.Default.ntracks = 3;
         Start();
         WaitForProgress("Processed 5");
-        Call("menuItem3_Click");
+        Call("createPlaylistMenuItem_Click");
         Assert.Equal(new[] { Track("d"), Track("b"), Track("c") }, Playlist("Art1: Song A (3)"));
         Assert.Contains("Art1: Song A (3)", Tray.BalloonTipText);
     }
@@ -267,7 +267,7 @@ public class JobTests : IDisposable
         UserPrefs.Default.excludeSeedAlbum = true;
         Start();
         WaitForProgress("Processed 5");
-        Call("menuItem3_Click");
+        Call("createPlaylistMenuItem_Click");
         Assert.Equal(new[] { Track("b"), Track("e") }, Playlist("Like Song A by Art1"));
     }
 
@@ -277,16 +277,16 @@ public class JobTests : IDisposable
         UserPrefs.Default.sublibrary = "Solo";
         Start();
         WaitForProgress("Processed 5");
-        Call("menuItem3_Click");
+        Call("createPlaylistMenuItem_Click");
         Assert.Contains("No similar tracks found yet. 5 tracks", Tray.BalloonTipText);
 
         File.WriteAllLines(library, File.ReadAllLines(library).Where(l => !l.StartsWith("selected")));
-        Call("menuItem3_Click");
+        Call("createPlaylistMenuItem_Click");
         Assert.Contains("select a seed track", Tray.BalloonTipText);
 
         File.AppendAllText(library, "selected\t" + Track("a") + "\n");
         KillAnalysisService();
-        Call("menuItem3_Click");
+        Call("createPlaylistMenuItem_Click");
         Assert.Contains("Could not reach the SoundBite service", Tray.BalloonTipText);
         Assert.Contains("Exception while searching for similar tracks", ReadAppData("current.log"));
         Assert.Equal(5, File.ReadAllLines(library).Count(l => l.StartsWith("playlist")));
@@ -297,7 +297,7 @@ public class JobTests : IDisposable
     {
         Start();
         WaitForProgress("Processed 5");
-        Call("menuItem8_Click");
+        Call("preferencesMenuItem_Click");
         ComboBox libraries = (ComboBox)Field("libraryComboBox");
         Assert.Equal(new[] { "Full Music Library", "Mix", "Chill", "Solo" }, libraries.Items.Cast<string>());
         ((TextBox)Field("playlistNameTextBox")).Text = "Edited %t";
@@ -379,7 +379,7 @@ public class JobTests : IDisposable
         Process[] servers = Process.GetProcessesByName("sbwebserver");
         bool trayIconDisposed = false;
         Tray.Disposed += (sender, e) => trayIconDisposed = true;
-        Call("menuItem4_Click");
+        Call("quitMenuItem_Click");
         Assert.True(trayIconDisposed);
         WaitFor(() => servers.All(server => Ended(server.Id)), "the analysis service to end");
         Assert.EndsWith("Closing log...\n", ReadAppData("current.log"));
