@@ -719,7 +719,7 @@ namespace SoundBiteClient
             playlistNameTextBox.Text = SoundBiteClient.Properties.UserPrefs.Default.playlistname;
             // nTracksSelector has a minimum of 3 and the default maximum of 100. A stored ntracks
             // outside that range makes this assignment throw.
-            nTracksSelector.Value = (Decimal)SoundBiteClient.Properties.UserPrefs.Default.ntracks;
+            nTracksSelector.Value = SoundBiteClient.Properties.UserPrefs.Default.ntracks;
             excludeAlbumCheckBox.Checked = SoundBiteClient.Properties.UserPrefs.Default.excludeSeedAlbum;
             excludeArtistCheckBox.Checked = SoundBiteClient.Properties.UserPrefs.Default.excludeSeedArtist;
             emailAddressTextBox.Text = SoundBiteClient.Properties.UserPrefs.Default.emailaddress;
