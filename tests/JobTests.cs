@@ -124,9 +124,13 @@ public class JobTests : IDisposable
     private List<string> Playlist(string name) =>
         File.ReadAllLines(library).Where(l => l.StartsWith("playlist\t" + name + "\t")).Select(l => l.Split('\t')[2]).ToList();
 
+    /// <summary>
+    /// Waits up to 120 s: now and then Mono's web client leaves a read answer uncompleted until
+    /// its 100 s timeout, and the polls behind it wait as long.
+    /// </summary>
     private static void WaitFor(Func<bool> condition, string what)
     {
-        for (DateTime end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(300))
+        for (DateTime end = DateTime.Now.AddSeconds(120); DateTime.Now < end; Thread.Sleep(300))
         {
             if (condition())
             {
